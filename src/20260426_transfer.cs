@@ -14,14 +14,6 @@ using System.IO;
 
 namespace LanTransfer
 {
-    public class RemoteItem
-    {
-        public string Name;
-        public bool IsDir;
-        public long Size;
-        public DateTime Modified;
-    }
-
     public class BenchResult
     {
         public string Protocol = "";
