@@ -5,6 +5,8 @@
  * message in error instead of throwing.
  */
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -123,6 +125,60 @@ namespace LanTransfer
                 }
             }
             catch (Exception ex) { error = ex.Message; return false; }
+        }
+    }
+}
+
+namespace LanTransfer
+{
+    /// <summary>
+    /// One send to a receiver through LanSender: checks the pairing code, creates the folders,
+    /// then uploads the files in order, holding to the FlowControl limit and reporting the bytes
+    /// done so far. The first failure ends the send with its reason in LastError.
+    /// </summary>
+    public class ReceiverClient
+    {
+        readonly string host, code;
+        readonly int port;
+        readonly Action<string> log;
+        /// <summary>(bytes done, bytes in all, seconds since the start)</summary>
+        public Action<long, long, double> OnProgress;
+        public string LastError = "";
+
+        public ReceiverClient(string host, int port, string code, Action<string> log)
+        { this.host = host; this.port = port; this.code = code; this.log = log; }
+
+        public bool Send(List<string> files, List<string> rels, List<string> dirs, long total, Func<bool> canceled)
+        {
+            string err;
+            Stopwatch sw = Stopwatch.StartNew();
+            if (log != null) log("正在连接 " + host + ":" + port + " …");
+            if (!LanSender.Ping(host, port, code, out err))
+            {
+                LastError = "连接失败：" + (err.Contains("403") ? "配对码不正确。" : NetError.Friendly(err));
+                return false;
+            }
+            foreach (string dir in dirs)
+            {
+                if (canceled()) return false;
+                if (!LanSender.MkDir(host, port, code, dir, out err)) { LastError = "建目录失败：" + dir + "（" + NetError.Friendly(err) + "）"; return false; }
+            }
+            long done = 0;
+            for (int i = 0; i < files.Count; i++)
+            {
+                long before = done, last = 0;
+                bool ok = LanSender.SendFile(host, port, code, files[i], rels[i], n =>
+                {
+                    FlowControl.Wait((int)(n - last));
+                    last = n;
+                    if (OnProgress != null) OnProgress(before + n, total, sw.Elapsed.TotalSeconds);
+                }, canceled, log, out err);
+                if (!ok) { LastError = "发送失败：" + rels[i] + "（" + NetError.Friendly(err) + "）"; return false; }
+                done = before + last;
+                if (log != null) log("已发送：" + rels[i]);
+            }
+            if (OnProgress != null) OnProgress(done, total, sw.Elapsed.TotalSeconds);
+            return true;
         }
     }
 }

@@ -736,49 +736,10 @@ namespace LanTransfer
             ITransport packUse = null;
             foreach (ITransport t in packPool) if (t.Name == "SMB") { packUse = t; break; }
             if (packUse == null && packPool.Count > 0) packUse = packPool[0];
+            // PackWorker packs with the progress on the bar, puts the buttons back on every
+            // outcome and hands a finished archive to BeginTransfer when there is a target.
             new Thread(delegate() {
-                double packElapsed = 0;
-                // Pack returns the output path, or null on failure or cancel; its progress is
-                // marshalled to the UI thread and shown through ShowProgress.
-                string out1 = PackWorker.Pack(items, fmt, packSub, localTargetCopy, packUse,
-                    delegate(ProgressInfo inner) { Ui(delegate { ShowProgress(inner); }); },
-                    delegate { return packCancel; }, ref packElapsed);
-                Ui(delegate {
-                    packing = false;
-                    transferring = false;
-                    btnStart.Enabled = true;
-                    btnStop.Enabled = false;
-                    btnPackOnly.Enabled = true;
-                    // On success the average speed is the output file size over the pack time,
-                    // shown as "--" when either is unavailable.
-                    if (out1 != null) {
-                        lblStatus.Text = "打包完成：" + out1;
-                        double seconds = packElapsed > 0 ? packElapsed : 0;
-                        AppendLog(string.Format("打包完成：{0}，用时 {1}，平均 {2}/s", out1, Hms(seconds),
-                            seconds > 0 && File.Exists(out1) ? Human((long)(new FileInfo(out1).Length / seconds)) : "--"));
-                    } else {
-                        lblStatus.Text = packCancel ? "打包已取消，可释放磁盘空间" : "打包失败";
-                        AppendLog(packCancel ? "打包已取消，可释放磁盘空间" : "打包失败，请查看日志");
-                    }
-                    // UI-test mode traces the outcome and the last 25 log lines, then closes the
-                    // form instead of continuing.
-                    if (uiTest) {
-                        Trace(string.Format("uitest:pack done out={0} cancel={1} secs={2:0.0}", out1, packCancel, packElapsed));
-                        try {
-                            string[] ls = txtLog.Text.Split('\n');
-                            int from = Math.Max(0, ls.Length - 25);
-                            for (int i = from; i < ls.Length; i++) Trace("LOG " + ls[i].TrimEnd('\r'));
-                        } catch {}
-                        BeginInvoke(new Action(Close));
-                        return;
-                    }
-                    if (packCancel) return;
-                    // With thenTransfer set, the single archive path becomes the selection handed
-                    // to Transfer; a cancelled pack never reaches this.
-                    if (thenTransfer && out1 != null) {
-                        Transfer(new List<string>(new string[]{ out1 }), false, false);
-                    }
-                });
+                PackWorker(fmt, packSub, items, localTargetCopy, packPool, packUse);
             }) { IsBackground = true }.Start();
         }
 
@@ -788,7 +749,8 @@ namespace LanTransfer
             // The explorer opens only for a target folder that exists right now; otherwise the
             // user gets a short message.
             if (Directory.Exists(remotePath)) {
-                Process.Start("explorer.exe", "\"" + remotePath + "\"");
+                try { Process.Start("explorer.exe", "\"" + remotePath + "\""); }
+                catch (Exception ex) { MessageBox.Show("打开目录失败：" + ex.Message, "打开目标"); }
             } else {
                 MessageBox.Show("目标目录不可用");
             }
