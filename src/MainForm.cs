@@ -381,7 +381,7 @@ namespace LanTransfer
                 ft.Start();
             }
             catch { }
-            Trace(string.Format("shown {0}x{1}, split {2}, dpi {3}, cur {4}", Width, Height, split == null ? -1 : split.SplitterDistance, DeviceDpi, CurrentAutoScaleDimensions));
+            Trace(string.Format("shown {0}x{1}, split {2}, dpi {3}, cur {4}", Width, Height, split == null ? -1 : split.SplitterDistance, DpiText(), CurrentAutoScaleDimensions));
             try
             {
                 Trace(string.Format("bounds top={0} splitTop={1} splitH={2} local={3} dev={4} rem={5} pb={6} log={7}",
@@ -477,6 +477,13 @@ namespace LanTransfer
                 finally { Close(); }
             }));
         }
+
+        /// <summary>
+        /// DeviceDpi is read in a method of its own, so a runtime without it (Mono) fails only
+        /// that call and the trace shows "?".
+        /// </summary>
+        string DpiText() { try { return ReadDeviceDpi().ToString(); } catch { return "?"; } }
+        int ReadDeviceDpi() { return DeviceDpi; }
 
         void BuildUi()
         {

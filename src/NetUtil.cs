@@ -368,7 +368,10 @@ namespace LanTransfer
             string p = string.IsNullOrEmpty(user) ? (string.IsNullOrEmpty(pwd) ? null : pwd) : (pwd ?? "");
             // A null user name makes Windows use the current logon identity.
             string u = string.IsNullOrEmpty(user) ? null : user;
-            return WNetAddConnection2(ref nr, p, u, CONNECT_TEMPORARY);
+            try { return WNetAddConnection2(ref nr, p, u, CONNECT_TEMPORARY); }
+            // Without mpr.dll (not Windows) a share that this machine reaches as a folder counts
+            // as connected; any other is reported as not supported (50).
+            catch (DllNotFoundException) { return Directory.Exists(nr.lpRemoteName) ? 0 : 50; }
         }
 
         static void DisconnectShare(string ip, string share)

@@ -43,9 +43,14 @@ namespace LanTransfer
 
         /// <summary>
         /// RegisterWindowMessage returns the same ID for the same string in every process, so
-        /// instances agree on it; 0 means registration failed.
+        /// instances agree on it; 0 means registration failed or user32 lacks the call.
         /// </summary>
-        internal static readonly int ActivateMessage = RegisterWindowMessage("LanExpress.Activate.v2");
+        internal static readonly int ActivateMessage = RegisterActivateMessage();
+
+        static int RegisterActivateMessage()
+        {
+            try { return RegisterWindowMessage("LanExpress.Activate.v2"); } catch { return 0; }
+        }
 
         // 已有实例时：先广播激活消息，不行再按进程名找到主窗口置前。
         private static void ActivateExisting()
@@ -86,11 +91,12 @@ namespace LanTransfer
         }
 
         /// <summary>
-        /// Test launches only optionally become DPI aware and catch no exceptions.
+        /// Test launches only optionally become DPI aware and catch no exceptions from the form.
         /// </summary>
         static void RunTestMode(bool dpiAware)
         {
-            if (dpiAware) SetProcessDPIAware();
+            // Wrapped as in Main, because the call throws where user32 lacks this entry point.
+            if (dpiAware) try { SetProcessDPIAware(); } catch { }
             Application.Run(new MainForm());
         }
 
