@@ -1,6 +1,7 @@
 /*
  * Mirrors the transfer progress on the window's taskbar button through the shell's ITaskbarList3.
- * Where there is no Windows taskbar (the COM class can't be created), every call does nothing.
+ * Where there is no Windows taskbar (not Windows, where Mono aborts on creating the COM class, or
+ * the class can't be created), every call does nothing.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -34,6 +35,7 @@ namespace LanTransfer
         {
             if (tried) return list;
             tried = true;
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return null;
             try
             {
                 Type t = Type.GetTypeFromCLSID(new Guid("56FDF344-FD6D-11d0-958A-006097C9A090"));
