@@ -403,8 +403,8 @@ namespace LanTransfer {
       }
       ITransport use = null;
       foreach (ITransport x in pool) if (x.Name == proto) { use = x; break; }
-      // If the chosen name is not in the pool, the first transport is used.
-      if (use == null && pool.Count > 0) use = pool[0];
+      // If the chosen name is not in the pool, the first transport is used, and named as used.
+      if (use == null && pool.Count > 0) { use = pool[0]; proto = use.Name; }
       if (use == null) { MessageBox.Show("没有可用的传输协议，传输已取消。", "协议不可用", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
       if (anyDir && !cfg.NativeDir) proto = "SMB";
       List<CopyTask> joined = new List<CopyTask>();
