@@ -635,10 +635,10 @@ namespace LanTransfer
                 if (seg == "" || seg == "." || seg == "..") { error = "BAD PATH"; return false; }
                 if (seg.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) { error = "BAD PATH"; return false; }
             }
-            // The trailing backslash stops a sibling folder from passing the prefix test. Example:
+            // The trailing separator stops a sibling folder from passing the prefix test. Example:
             // root "C:\\Save" becomes "C:\\Save\\", which "C:\\Save2\\x" does not start with.
-            string basePath = Path.GetFullPath(SaveRoot).TrimEnd('\\') + "\\";
-            full = Path.GetFullPath(Path.Combine(basePath, rel.Replace('/', '\\')));
+            string basePath = Path.GetFullPath(SaveRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            full = Path.GetFullPath(Path.Combine(basePath, rel.Replace('/', Path.DirectorySeparatorChar)));
             // The prefix test runs on the fully resolved path as a second check after the segment
             // rules.
             if (!full.StartsWith(basePath, StringComparison.OrdinalIgnoreCase)) { error = "BAD PATH"; return false; }
