@@ -66,8 +66,8 @@ namespace LanTransfer.Tests
         }
 
         /// <summary>
-        /// Answers the next modal windows in turn: each step gets the newest open form other than
-        /// the main window once it is visible, and not the one the step before had. Returns the
+        /// Answers the next modal windows in turn: each step gets the newest visible form other than
+        /// the main window, once that is not the one the step before had. Returns the
         /// titles and control texts it saw.
         /// </summary>
         public static List<string> Answer(params Action<Form>[] steps)
@@ -85,8 +85,8 @@ namespace LanTransfer.Tests
             var tm = new System.Windows.Forms.Timer { Interval = 150 };
             tm.Tick += (s, e) =>
             {
-                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(x => !(x is MainForm) && x.Visible && x != last);
-                if (top == null) return;
+                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(x => !(x is MainForm) && x.Visible);
+                if (top == null || top == last) return;
                 tm.Stop();
                 tm.Dispose();
                 seen.Add(top.Text + "|" + string.Join("|", All<Control>(top).Select(c => c.Text)));
