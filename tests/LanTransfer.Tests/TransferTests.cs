@@ -34,8 +34,8 @@ namespace LanTransfer.Tests
         }
 
         /// <summary>
-        /// Selects everything in src and runs StartTransfer into sub until it ends; the steps answer
-        /// the dialogs on the way, by default only the result box. Returns what the steps saw.
+        /// Selects everything in src and runs StartTransfer into sub until it ends well; the steps
+        /// answer the dialogs on the way, by default only the result box. Returns what they saw.
         /// </summary>
         internal static List<string> Run(MainForm f, string src, string sub, params Action<Form>[] steps)
         {
@@ -47,6 +47,7 @@ namespace LanTransfer.Tests
             Ux.Call(f, "StartTransfer");
             Assert.True(Ux.Pump(60000, () => !Ux.Get<bool>(f, "transferring") && seen.Count == steps.Length), "transfer did not end");
             Ux.Pump(300);
+            Assert.StartsWith("完成|", seen.Last());
             return seen;
         }
 
@@ -65,7 +66,7 @@ namespace LanTransfer.Tests
             });
             Ux.Get<Cfg>(f, "cfg").NativeDir = true;
             string sub = "t_" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            Assert.StartsWith("完成|", Run(f, Source(), sub)[0]);
+            Run(f, Source(), sub);
 
             string dst = Path.Combine(root, sub);
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(dst, "a.txt")));
