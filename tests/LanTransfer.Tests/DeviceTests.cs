@@ -59,5 +59,16 @@ namespace LanTransfer.Tests
             Assert.Equal("SMB/FTPS/SFTP/WebDAV", a.ProtocolText());
             Assert.Equal("pw2", Crypto.Plain(c.Find("127.0.0.2")));
         }
+
+        [Fact]
+        public void SmbConnectEndsInFriendlyMessage()
+        {
+            // Mounting a share is Windows-only (mpr.dll, net use); here it fails with the program's message.
+            MainForm f = TransferTests.OpenWith(d => d.LastShare = "share");
+            var seen = Ux.Answer(Ux.Dismiss);
+            Ux.Call(f, "ConnectSelected", true);
+            Assert.StartsWith("连接失败|", seen.Single());
+            f.Close();
+        }
     }
 }
