@@ -112,7 +112,7 @@ namespace LanTransfer.Tests
             ((IButtonControl)b).PerformClick();
         }
 
-        /// <summary>Closes a message box or dialog by its first button, or by Close.</summary>
+        /// <summary>Closes a message box or dialog, as its close box would.</summary>
         public static void Dismiss(Form f)
         {
             f.Close();
